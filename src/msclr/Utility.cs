@@ -102,6 +102,15 @@ namespace msclr
         }
         internal unsafe class NativeAnsiString : context_node_base, IDisposable
         {
+            /// <summary>
+            ///构造函数
+            ///从System::String^arg生成指向char的指针
+            /// </summary>
+            public unsafe NativeAnsiString(sbyte** _to_object, string _from_object)
+            {
+                this._ptr = (sbyte*)Marshal.StringToHGlobalAnsi(_from_object).ToPointer();
+                *_to_object = this._ptr;
+            }
             private sbyte* _ptr;
 
             /// <summary>
@@ -147,6 +156,34 @@ namespace msclr
             {
                 this.Dispose(true);
                 GC.SuppressFinalize(this);
+            }
+        }
+        internal unsafe partial class marshal_context
+        {
+            public partial class AnsiMarshaler
+            {
+                /// <summary>
+                ///生成NativeAnsiString，加入清理列表
+                /// </summary>
+                public static sbyte* marshal_as(string* _from, LinkedList<object> _clean_up_list)
+                {
+                    sbyte* _to;
+                    _clean_up_list.AddLast(new NativeAnsiString(&_to, *_from));
+                    return _to;
+                }
+            }
+
+            public partial class UnicodeMarshaler
+            {
+                /// <summary>
+                ///生成NativeUnicodeString，加入清理列表
+                /// </summary>
+                public static char* marshal_as(string* _from, LinkedList<object> _clean_up_list)
+                {
+                    char* _to;
+                    _clean_up_list.AddLast(new NativeUnicodeString(&_to, *_from));
+                    return _to;
+                }
             }
         }
         internal unsafe class NativeUnicodeString : context_node_base, IDisposable
@@ -435,6 +472,85 @@ namespace IS.CTR.Telbeno
             // with Wait on another thread.
             Module1.vs(m_mutex);
             return;
+        }
+    }
+
+    public unsafe partial class SerialChannel
+    {
+        /// <summary>
+        ///打开channel（找第一个空的channel）
+        /// <returns>打开时返回true</returns>
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public bool Open()
+        {
+            bool result = false;
+            if (m_mutex == null)
+            {
+                m_mutex = Module1.NewMutex();
+            }
+            if (!Module1.vr(m_mutex))
+            {
+                return false;
+            }
+            if (m_hostIo == null)
+            {
+                m_hostIo = Module1.NewHostIo();
+            }
+            // When no channel opens, the status is CLOSE so that the next Tick tries again.
+            m_status = IS.CTR.Telbeno.SerialChannel.Status.CLOSE;
+            for (int channel = 0; channel < FIND_MAX; channel++)
+            {
+                int id = Module1.OpenChannel(m_hostIo, channel);
+                if (id >= 0)
+                {
+                    m_channel = channel;
+                    m_id = (uint)id;
+                    m_status = IS.CTR.Telbeno.SerialChannel.Status.OPEN;
+                    result = true;
+                    break;
+                }
+            }
+            Module1.vs(m_mutex);
+            return result;
+        }
+
+        /// <summary>
+        ///关闭channel
+        /// </summary>
+        public void Close()
+        {
+            if (!Module1.vr(m_mutex))
+            {
+                return;
+            }
+            if (m_channel >= 0)
+            {
+                Module1.CloseChannel(m_hostIo, m_channel);
+                m_channel = -1;
+                // Gives the device time to let go of the channel before it is opened again.
+                System.Threading.Thread.Sleep(SLEEP_TIME);
+            }
+            m_status = IS.CTR.Telbeno.SerialChannel.Status.CLOSE;
+            Module1.vs(m_mutex);
+        }
+
+        /// <summary>
+        ///关闭channel，释放host IO和mutex
+        /// </summary>
+        private void Finalize_()
+        {
+            Close();
+            if (m_hostIo != null)
+            {
+                Module1.DeleteHostIo(m_hostIo);
+                m_hostIo = null;
+            }
+            if (m_mutex != null)
+            {
+                Module1.DeleteMutex(m_mutex);
+                m_mutex = null;
+            }
         }
     }
 
