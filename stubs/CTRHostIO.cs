@@ -72,10 +72,9 @@ internal static unsafe partial class Module1
 
     internal static void CloseChannel(CCTRHostIO* hostIo, int channel)
     {
-        HostIoChannel open = Channels(hostIo)[channel];
+        Channels(hostIo).Remove(channel, out HostIoChannel open);
         open.Game?.Dispose();
         open.Listener.Stop();
-        Channels(hostIo).Remove(channel);
     }
 
     /// <summary>1 while the game side is connected, 0 while none has connected, -1 once it has gone.</summary>
