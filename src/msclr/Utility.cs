@@ -131,7 +131,7 @@ namespace msclr
                 }
                 // Only a non-null pointer is handed to the native release call, so disposing an
                 // instance whose pointer was never set is a no-op.
-                Module1.wk((void*)this._ptr);
+                Module1.wk(this._ptr);
             }
             /// <summary>
             ///Protected方法，提供Dispose用方法
@@ -377,7 +377,7 @@ namespace IS.CTR.Telbeno
             }
             else
             {
-                iscdll = (CISCTRDLL*)Module1.vk(m_hostIo);
+                iscdll = Module1.vk(m_hostIo);
                 // A null interface or a zero from the check call both count as not a CTR library,
                 // so callers see false rather than an error.
                 if (iscdll == null)
