@@ -32,11 +32,9 @@ namespace msclr
             /// </summary>
             public unsafe sbyte* MarshalAnsi(string* _from)
             {
-                sbyte* _to;
                 // The native copy is tied to this context's clean-up list, so the returned pointer
                 // is only valid until the context is disposed.
-                _to = marshal_context.AnsiMarshaler.marshal_as(_from, this._clean_up_list);
-                return _to;
+                return marshal_context.AnsiMarshaler.marshal_as(_from, this._clean_up_list);
             }
 
             public partial class AnsiMarshaler
@@ -48,11 +46,9 @@ namespace msclr
             /// </summary>
             public unsafe char* MarshalUnicode(string* _from)
             {
-                char* _to;
                 // As with the ANSI path, the wide-character buffer belongs to this context and is
                 // released when it is disposed.
-                _to = marshal_context.UnicodeMarshaler.marshal_as(_from, this._clean_up_list);
-                return _to;
+                return marshal_context.UnicodeMarshaler.marshal_as(_from, this._clean_up_list);
             }
 
             public partial class UnicodeMarshaler
@@ -194,14 +190,11 @@ namespace msclr
             /// </summary>
             public unsafe NativeUnicodeString(char** _to_object, string _from_object)
             {
-                IntPtr _ip;
                 // The copy lives in unmanaged global memory that the garbage collector never
                 // reclaims; it stays valid until this node is disposed and must be freed with
                 // FreeHGlobal.
-                _ip = Marshal.StringToHGlobalUni(_from_object);
-                this._ip = _ip;
-                *_to_object = (char*)_ip.ToPointer();
-                return;
+                this._ip = Marshal.StringToHGlobalUni(_from_object);
+                *_to_object = (char*)this._ip.ToPointer();
             }
             IntPtr _ip;
             /// <summary>
@@ -290,16 +283,14 @@ namespace IS.CTR.Telbeno
         /// </summary>
         public IS.CTR.Telbeno.SerialChannel.Status GetStatus()
         {
-            IS.CTR.Telbeno.SerialChannel.Status status = this.m_status;
-            return status;
+            return this.m_status;
         }
         /// <summary>
         ///<返回ID的取得
         /// </summary>
         public uint GetID()
         {
-            uint num = this.m_id;
-            return num;
+            return this.m_id;
         }
         /// <summary>
         ///Dispose用的清理处理
