@@ -270,18 +270,17 @@ namespace IS.CTR.Telbeno
         {
             this.m_mutex = null;
             this.m_hostIo = null;
-            this.m_status = IS.CTR.Telbeno.SerialChannel.Status.NONE;
+            this.m_status = Status.NONE;
             this.m_id = 0;
             // A channel of -1 marks that no channel has been assigned yet; NONE likewise marks
             // that no open has been attempted.
             this.m_channel = -1;
             this.m_partnerDll = null;
-            return;
         }
         /// <summary>
         ///<返回连接状态
         /// </summary>
-        public IS.CTR.Telbeno.SerialChannel.Status GetStatus()
+        public Status GetStatus()
         {
             return this.m_status;
         }
@@ -324,7 +323,7 @@ namespace IS.CTR.Telbeno
 
         private CCTRHostIO* m_hostIo;
 
-        private IS.CTR.Telbeno.SerialChannel.Status m_status;
+        private Status m_status;
 
         private uint m_id;
 
@@ -343,9 +342,8 @@ namespace IS.CTR.Telbeno
         {
             // SLEEP_TIME is 30 and FIND_MAX is 16, fixed once for all instances before the first
             // use of the class.
-            IS.CTR.Telbeno.SerialChannel.SLEEP_TIME = 30;
-            IS.CTR.Telbeno.SerialChannel.FIND_MAX = 16;
-            return;
+            SLEEP_TIME = 30;
+            FIND_MAX = 16;
         }
     }
 
@@ -412,7 +410,7 @@ namespace IS.CTR.Telbeno
                 // status stays OPEN for the next Tick.
                 if (iResult > 0)
                 {
-                    m_status = IS.CTR.Telbeno.SerialChannel.Status.CONNECT;
+                    m_status = Status.CONNECT;
                     Module1.vs(m_mutex);
                     result = true;
                 }
@@ -447,22 +445,21 @@ namespace IS.CTR.Telbeno
             // established or never-opened channel is left as it is.
             switch (m_status)
             {
-                case IS.CTR.Telbeno.SerialChannel.Status.CLOSE:
+                case Status.CLOSE:
                     // The step methods take the same mutex again inside the lock held here, so
                     // that mutex must allow reentry by the owning thread.
                     Open();
                     break;
-                case IS.CTR.Telbeno.SerialChannel.Status.OPEN:
+                case Status.OPEN:
                     Wait();
                     break;
-                case IS.CTR.Telbeno.SerialChannel.Status.CLOSING:
+                case Status.CLOSING:
                     Close();
                     break;
             }
             // The mutex is released only after the state step, so a Tick never runs concurrently
             // with Wait on another thread.
             Module1.vs(m_mutex);
-            return;
         }
     }
 
@@ -489,7 +486,7 @@ namespace IS.CTR.Telbeno
                 m_hostIo = Module1.NewHostIo();
             }
             // When no channel opens, the status is CLOSE so that the next Tick tries again.
-            m_status = IS.CTR.Telbeno.SerialChannel.Status.CLOSE;
+            m_status = Status.CLOSE;
             for (int channel = 0; channel < FIND_MAX; channel++)
             {
                 int id = Module1.OpenChannel(m_hostIo, channel);
@@ -497,7 +494,7 @@ namespace IS.CTR.Telbeno
                 {
                     m_channel = channel;
                     m_id = (uint)id;
-                    m_status = IS.CTR.Telbeno.SerialChannel.Status.OPEN;
+                    m_status = Status.OPEN;
                     result = true;
                     break;
                 }
@@ -522,7 +519,7 @@ namespace IS.CTR.Telbeno
                 // Gives the device time to let go of the channel before it is opened again.
                 System.Threading.Thread.Sleep(SLEEP_TIME);
             }
-            m_status = IS.CTR.Telbeno.SerialChannel.Status.CLOSE;
+            m_status = Status.CLOSE;
             Module1.vs(m_mutex);
         }
 
