@@ -60,18 +60,18 @@ namespace msclr
             /// </summary>
             private void free_new_objects()
             {
-                IDisposable dschar;
-                object oschar = null;
-                LinkedList<object>.Enumerator enumchar = this._clean_up_list.GetEnumerator();
+                IDisposable disposable;
+                object node = null;
+                LinkedList<object>.Enumerator enumerator = this._clean_up_list.GetEnumerator();
                 // Every node added to the clean-up list is visited in insertion order; entries
                 // that are not IDisposable are skipped, and an empty list frees nothing.
-                while (enumchar.MoveNext())
+                while (enumerator.MoveNext())
                 {
-                    oschar = enumchar.Current;
-                    dschar = oschar as IDisposable;
-                    if (dschar != null)
+                    node = enumerator.Current;
+                    disposable = node as IDisposable;
+                    if (disposable != null)
                     {
-                        dschar.Dispose();
+                        disposable.Dispose();
                     }
                 }
             }
